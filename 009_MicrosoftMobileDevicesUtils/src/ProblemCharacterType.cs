@@ -1,0 +1,10 @@
+namespace Microsoft.MobileDevices.Utils
+{
+    public enum ProblemCharacterType
+    {
+        SpecialSymbol,
+        TrailByte,
+        BoundaryCharacter,
+        DoubleByteSpace
+    }
+}
