@@ -4,7 +4,8 @@ using System.Reflection;
 
 using System.IO;
 using Microsoft.MobileDevices.Utils;
-using Microsoft.MobileDevices.Harness.Core;
+using Microsoft.MobileDevices.TuxNet.Core;
+using Xml = Microsoft.MobileDevices.Utils.Xml;
 using Microsoft.MobileDevices.VisualDiff;
 using Microsoft.WindowsCE.Datk;
 

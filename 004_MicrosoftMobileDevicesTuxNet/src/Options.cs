@@ -376,7 +376,7 @@ namespace Microsoft.MobileDevices.TuxNet
 					if ( Char.IsDigit(data[0]) )
 						logLevel = (Microsoft.MobileDevices.Utils.GlobalLogger.VerboseLevel) Convert.ToUInt16(data);
 					else
-						logLevel = (Microsoft.MobileDevices.Utils.GlobalLogger.VerboseLevel)XmlHelper.StringToEnum(typeof(Microsoft.MobileDevices.Utils.GlobalLogger.VerboseLevel), data);
+						logLevel = (Microsoft.MobileDevices.Utils.GlobalLogger.VerboseLevel)Microsoft.MobileDevices.Utils.Xml.XmlHelper.StringToEnum(typeof(Microsoft.MobileDevices.Utils.GlobalLogger.VerboseLevel), data);
 					break;
 				case "testconfig":
 					testConfig = SplitList(data);

@@ -14,7 +14,7 @@ namespace Microsoft.MobileDevices.TuxNet
         internal RunUntilInfo(string data)
         {
             string[] parameters = data.Split(':');
-            Result = (LogResult)XmlHelper.StringToEnum(typeof(LogResult), parameters[0]);
+            Result = (LogResult)Microsoft.MobileDevices.Utils.Xml.XmlHelper.StringToEnum(typeof(LogResult), parameters[0]);
             if (parameters.Length == 2)
                 MaxTries = Convert.ToUInt32(parameters[1]);
             if (parameters.Length > 2)

@@ -48,7 +48,7 @@ namespace Microsoft.MobileDevices.TuxNet
 		
 		static public TestType StringToTestType(string type)
 		{
-			for (TestType t0 = TestType.BVT; (int)t0 < 5; t0++)
+			for (TestType t0 = TestType.BVT; t0 <= TestType.Performance; t0++)
 				if (type.ToLower() == t0.ToString().ToLower())
 					return t0;
 				

@@ -5,7 +5,6 @@ using System.Reflection;
 using System.IO;
 
 using Microsoft.MobileDevices.Utils;
-using Microsoft.MobileDevices.Random;
 
 // homemade
 using Microsoft.MobileDevices.Utils.Xml;

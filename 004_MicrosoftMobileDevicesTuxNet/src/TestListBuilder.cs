@@ -5,7 +5,6 @@ using System.Reflection;
 using Microsoft.WindowsCE.Logging;
 
 using Microsoft.MobileDevices.Utils;
-using Microsoft.MobileDevices.Utils.Text;
 
 using Microsoft.MobileDevices.TuxNet.Core;
 #endregion

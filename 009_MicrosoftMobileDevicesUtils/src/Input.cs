@@ -5,6 +5,8 @@ using Microsoft.WindowsCE.Win32API;
 
 namespace Microsoft.MobileDevices.Utils
 {
+	using Win32 = Microsoft.WindowsCE.Win32API.Win32;
+
 	public class Input
 	{
 		/// <summary>

@@ -26,7 +26,7 @@ namespace Microsoft.MobileDevices.Utils
 
         public static string ProblemStringForScenario(TestScenario scenario)
         {
-            return ProblemStringForScenario(Microsoft.MobileDevices.Account.Common.DeviceInfo.Device.Language, scenario);
+            return ProblemStringForScenario(DeviceInfo.Device.Language, scenario);
         }
 
         public static string ProblemStringForType(string lang, ProblemCharacterType type)
@@ -36,7 +36,7 @@ namespace Microsoft.MobileDevices.Utils
 
         public static string ProblemStringForType(ProblemCharacterType type)
         {
-            return ProblemStringForType(Microsoft.MobileDevices.Account.Common.DeviceInfo.Device.Language, type);
+            return ProblemStringForType(DeviceInfo.Device.Language, type);
         }
 
         static InternationalProblemString()

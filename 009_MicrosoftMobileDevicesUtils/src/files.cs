@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Text;
 using System.Windows.Forms;
-using Microsoft.MobileDevices.Logging;
 using Microsoft.WindowsCE.Logging;
 
 namespace Microsoft.MobileDevices.Utils

@@ -1,5 +1,4 @@
 using System.Reflection;
-using Microsoft.MobileDevices.Random;
 
 namespace Microsoft.MobileDevices.TuxNet.Core
 {

@@ -48,7 +48,7 @@ namespace Microsoft.MobileDevices.TuxNet.Core
 
 				if (options.Comment != null)
 					GlobalLogger.AddComment("{0}", options.Comment);
-				GlobalLogger.AddComment(XmlHelper.Serialize(options));
+				GlobalLogger.AddComment(Microsoft.MobileDevices.Utils.Xml.XmlHelper.Serialize(options));
 				Thread.CurrentThread.Priority = options.Priority;
 				LoggerServer.Level = options.LogLevel;
 

@@ -5,9 +5,6 @@ using Microsoft.WindowsCE.Logging;
 using System.Collections;
 
 using Microsoft.MobileDevices.Utils;
-using Microsoft.MobileDevices.Utils.Text;
-using Microsoft.MobileDevices.Random;
-using Microsoft.MobileDevices.Random.Attributes;
 #endregion
 
 namespace Microsoft.MobileDevices.TuxNet.Core
@@ -395,6 +392,10 @@ namespace Microsoft.MobileDevices.TuxNet.Core
                 testID++;
             }
 
+            if (result == LogResult.Abort)
+            {
+                stop = StopReason.SuiteAbort;
+            }
             return result;
         }
 
