@@ -188,7 +188,7 @@ namespace AreaGen
 
 			System.Diagnostics.Process p = System.Diagnostics.Process.GetCurrentProcess();
 
-			FileInfo fi = new FileInfo(p.MainModule.FileName);
+			FileInfo fi = new FileInfo(typeof(AreaGenerator).Assembly.Location);
 
 			return fi.DirectoryName;
 
