@@ -277,7 +277,7 @@ namespace Microsoft.MobileDevices.Utils
 					uint offset, valueLength = 0;
 					if (table.ReadHeader() && table.Find(name, out offset, ref valueLength))
 					{	
-						IntPtr pValue = (IntPtr)((long)table.view + offset + 4 + name.Length * Marshal.SizeOf(typeof(char)));
+						IntPtr pValue = (IntPtr)((long)table.view + offset + 4 + name.Length * sizeof(char));
 						return Marshal.PtrToStringUni(pValue, (int)valueLength);
 					}
 					else
@@ -302,7 +302,7 @@ namespace Microsoft.MobileDevices.Utils
 						while (pEntry < pEndTable-2)
 						{
 							ushort keyLength = (ushort)Marshal.ReadInt16((IntPtr)pEntry);
-							long pValue = pEntry + 2 + (keyLength * Marshal.SizeOf(typeof(char)));
+							long pValue = pEntry + 2 + (keyLength * sizeof(char));
 							if (pValue > (pEndTable-2))
 							{
 								break;
@@ -311,7 +311,7 @@ namespace Microsoft.MobileDevices.Utils
 							String key = Marshal.PtrToStringUni((IntPtr)(pEntry + 2), keyLength);
 
 							ushort valueLength = (ushort)Marshal.ReadInt16((IntPtr)pValue);
-							pEntry = pValue + 2 + (valueLength * Marshal.SizeOf(typeof(char)));
+							pEntry = pValue + 2 + (valueLength * sizeof(char));
 							if (pEntry > (pEndTable))
 							{
 								// corrupt table, skip this value.
@@ -352,11 +352,11 @@ namespace Microsoft.MobileDevices.Utils
 				}
 				if (value.Length > length)
 				{
-					fileSize += (uint)(((long)value.Length - length) * Marshal.SizeOf(typeof(char)));
+					fileSize += (uint)(((long)value.Length - length) * sizeof(char));
 				}
 				if (false == found)
 				{
-					fileSize += (uint)(4 + name.Length * Marshal.SizeOf(typeof(char)));
+					fileSize += (uint)(4 + name.Length * sizeof(char));
 				}
 				IntPtr view = DataShare.SafeNativeMethods.MapViewOfFile(map, DataShare.SafeNativeMethods.FILE_MAP_WRITE, 0, 0, fileSize); 
 				if (IntPtr.Zero == view) 
@@ -371,30 +371,30 @@ namespace Microsoft.MobileDevices.Utils
 						Marshal.WriteInt16((IntPtr)pTable, (short)name.Length);
 						pTable += 2;
 						Marshal.Copy(name.ToCharArray(), 0, (IntPtr)pTable, name.Length);
-						pTable += name.Length * Marshal.SizeOf(typeof(char));
+						pTable += name.Length * sizeof(char);
 						Marshal.WriteInt16((IntPtr)pTable, (short)value.Length);
 						pTable += 2;
 						Marshal.Copy(value.ToCharArray(), 0, (IntPtr)pTable, value.Length);
 					}
 					else if (null != s)
 					{
-						pTable += 4 + name.Length * Marshal.SizeOf(typeof(char));
+						pTable += 4 + name.Length * sizeof(char);
 
-						long pNext = (long)pTable + length * Marshal.SizeOf(typeof(char));
-						DataShare.SafeNativeMethods.memmove((IntPtr)(pTable + value.Length * Marshal.SizeOf(typeof(char))), (IntPtr)(pNext), (UIntPtr)(ulong)((ushort)Marshal.ReadInt16(view, 4) - (ushort)(pNext - (long)view)));
+						long pNext = (long)pTable + length * sizeof(char);
+						DataShare.SafeNativeMethods.memmove((IntPtr)(pTable + value.Length * sizeof(char)), (IntPtr)(pNext), (UIntPtr)(ulong)((ushort)Marshal.ReadInt16(view, 4) - (ushort)(pNext - (long)view)));
 						Marshal.WriteInt16((IntPtr)(pTable - 2), (short)value.Length);
 						Marshal.Copy(value.ToCharArray(), 0, (IntPtr)pTable, value.Length);
 					}
 					else
 					{
-						long pNext = pTable + 4 + (name.Length + length) * Marshal.SizeOf(typeof(char));
+						long pNext = pTable + 4 + (name.Length + length) * sizeof(char);
 						DataShare.SafeNativeMethods.memmove((IntPtr)pTable, (IntPtr)pNext, (UIntPtr)(ulong)((ushort)Marshal.ReadInt16(view, 4) - (ushort)(pNext - (long)view)));
-						fileSize -= (uint)(4 + name.Length * Marshal.SizeOf(typeof(char)));
+						fileSize -= (uint)(4 + name.Length * sizeof(char));
 					}
 
 					if (value.Length < length)
 					{
-						fileSize -= (uint)(((long)length - value.Length) * Marshal.SizeOf(typeof(char)));
+						fileSize -= (uint)(((long)length - value.Length) * sizeof(char));
 					}
 					Marshal.WriteInt16(view, 4, (short)fileSize);
 				}
@@ -413,7 +413,7 @@ namespace Microsoft.MobileDevices.Utils
 				for (long pEntry = (long)this.view + 6; pEntry < pEndTable-2;)
 				{
 					ushort keyLength = (ushort)Marshal.ReadInt16((IntPtr)pEntry);
-					long pValue = pEntry + 2 + keyLength * Marshal.SizeOf(typeof(char));
+					long pValue = pEntry + 2 + keyLength * sizeof(char);
 					if (pValue > (pEndTable-2))
 					{
 						break;
@@ -422,7 +422,7 @@ namespace Microsoft.MobileDevices.Utils
 					string key = Marshal.PtrToStringUni((IntPtr)(pEntry + 2), keyLength);
 
 					ushort entryValueLength = (ushort)Marshal.ReadInt16((IntPtr)pValue);
-					long pNextEntry = pValue + 2 + entryValueLength * Marshal.SizeOf(typeof(char));
+					long pNextEntry = pValue + 2 + entryValueLength * sizeof(char);
 					if (pNextEntry > (pEndTable))
 					{
 						// corrupt table, skip this value.
