@@ -9,7 +9,6 @@
 #include <fcntl.h>
 #include <iconv.h>
 #include <pthread.h>
-#include <signal.h>
 #include <stdarg.h>
 #include <stdio.h>
 #include <stdlib.h>
@@ -219,7 +218,8 @@ uint32_t WaitForSingleObject(void *h, uint32_t ms)
 		int64_t w;
 		if (o->kind == K_EVENT && k->signaled) { if (!k->manual) k->signaled = 0; break; }
 		if (o->kind == K_MUTEX) {
-			if (k->count && k->pid != pid && kill(k->pid, 0) && errno == ESRCH) k->count = 0; /* abandoned */
+			if (k->count && (k->pid != pid || k->tid != tid) && syscall(SYS_tgkill, k->pid, k->tid, 0) && errno == ESRCH)
+				k->count = 0; /* its owner thread has ended: abandoned */
 			if (!k->count || (k->pid == pid && k->tid == tid)) { k->pid = pid; k->tid = tid; k->count++; break; }
 		}
 		w = ms == 0xFFFFFFFF ? 100 : end - now_ms();
