@@ -84,7 +84,8 @@ static pid_t spawn(const char *image, const char *args, int detach)
 	pid_t pid;
 	int found = 0;
 	devpath(image, path, sizeof path);
-	if (strchr(path, '/')) found = !access(path, F_OK);
+	if (!*path) found = 0;
+	else if (strchr(path, '/')) found = !access(path, F_OK);
 	else for (e = setting("PATH", "/usr/bin:/bin"); *e && !found; e += *e == ':') {
 		char full[PATH_MAX];
 		int l = strcspn(e, ":");
@@ -204,7 +205,7 @@ int SHCreateShortcut(const char *shortcut, const char *target)
 	char path[PATH_MAX];
 	FILE *f;
 	devpath(shortcut, path, sizeof path);
-	if (!(f = fopen(path, "w"))) return 0;
+	if (!target || !(f = fopen(path, "w"))) return 0;
 	fprintf(f, "%d#%s", (int)strlen(target), target);
 	return !fclose(f);
 }
@@ -345,16 +346,17 @@ uint32_t SetSystemPowerState(const char *state, uint32_t flags, uint32_t options
 }
 
 /* ---- input modes, kept per window (EM_GETINPUTMODE 0xDD, EM_SETINPUTMODE 0xDE) ---- */
-static struct { void *hwnd; int mode; } modes[256];
+static struct { void *hwnd; int mode, used; } modes[256];
 
 int SendMessageW(void *hwnd, uint32_t msg, int wParam, int lParam)
 {
 	int i;
 	if (msg != 0xDD && msg != 0xDE) return 0;
-	for (i = 0; i < 255 && modes[i].hwnd && modes[i].hwnd != hwnd; i++);
-	if (msg == 0xDD) return modes[i].hwnd == hwnd && lParam ? modes[i].mode : 0; /* default mode: IM_SPELL */
+	for (i = 0; i < 255 && modes[i].used && modes[i].hwnd != hwnd; i++);
+	if (msg == 0xDD) return modes[i].used && lParam ? modes[i].mode : 0; /* default mode: IM_SPELL */
 	modes[i].hwnd = hwnd;
 	modes[i].mode = lParam;
+	modes[i].used = 1;
 	return 1;
 }
 

@@ -542,8 +542,11 @@ int ReadRegString(uint32_t root, const char *sub, const char *name, char *buf, i
 
 int WriteRegString(uint32_t root, const char *sub, const char *name, const char *data, int size)
 {
-	int n = strlen(data) + 1, ok;
-	wchar16 *w = malloc(n * 2);
+	int n, ok;
+	wchar16 *w;
+	if (!data) return 0;
+	n = strlen(data) + 1;
+	w = malloc(n * 2);
 	n = w16(data, w, n);
 	ok = reg_set(root, sub, name, 1, w, (n + 1) * 2);
 	free(w);
