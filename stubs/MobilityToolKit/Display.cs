@@ -8,8 +8,8 @@ namespace Microsoft.MobileDevices.MobilityToolKit
 {
     public sealed class Display
     {
-        public const string RotationKey = @"System\GDI\Rotation";
-        public const string AngleValue = "Angle";
+        private const string RotationKey = @"System\GDI\Rotation";
+        private const string AngleValue = "Angle";
 
         /// <summary>
         /// How to orient the screen; the first leaves it as it is.
