@@ -117,15 +117,12 @@ static int finish(pid_t pid, int ms, int *st)
 	}
 }
 
-static int code(int st) { return WIFEXITED(st) ? WEXITSTATUS(st) : 128 + WTERMSIG(st); }
+int CreateProcessExitCode(const char *image, const char *args, int wait, int ms, int *exitCode);
 
 int CreateProcessEx(const char *image, const char *args, int wait, int ms)
 {
-	int st;
-	pid_t pid = spawn(image, args, !wait);
-	if (pid < 0) return 0;
-	if (wait && !finish(pid, ms, &st)) { errno = 258; return 0; }
-	return 1;
+	int code;
+	return CreateProcessExitCode(image, args, wait, ms, &code);
 }
 
 int CreateProcessExitCode(const char *image, const char *args, int wait, int ms, int *exitCode)
@@ -135,7 +132,7 @@ int CreateProcessExitCode(const char *image, const char *args, int wait, int ms,
 	if (pid < 0) return 0;
 	*exitCode = 259; /* STILL_ACTIVE */
 	if (wait && !finish(pid, ms, &st)) { errno = 258; return 0; }
-	if (wait) *exitCode = code(st);
+	if (wait) *exitCode = WIFEXITED(st) ? WEXITSTATUS(st) : 128 + WTERMSIG(st);
 	errno = 0;
 	return 1;
 }
