@@ -27,12 +27,13 @@ static int comp(unsigned long px, unsigned long mask) /* a TrueColor channel sca
 
 static int capture(const char *file, const rect *r, char *why, size_t n)
 {
-	Display *d = XOpenDisplay(NULL);
+	static Display *d; /* kept open: Xvfb resets when its last client leaves */
 	XImage *im;
 	Visual *vis;
 	unsigned char head[54] = "BM", *row;
 	int x, y, w, h, sw, sh, stride, ok;
 	FILE *f;
+	if (!d) d = XOpenDisplay(NULL);
 	if (!d) { snprintf(why, n, "cannot open the X display \"%s\"", setting("DISPLAY", "(DISPLAY is not set)")); return 1; }
 	sw = DisplayWidth(d, DefaultScreen(d));
 	sh = DisplayHeight(d, DefaultScreen(d));
@@ -43,13 +44,13 @@ static int capture(const char *file, const rect *r, char *why, size_t n)
 		w = (r->right > sw ? sw : r->right) - x;
 		h = (r->bottom > sh ? sh : r->bottom) - y;
 	}
-	if (w <= 0 || h <= 0) { XCloseDisplay(d); snprintf(why, n, "the rectangle lies outside the %dx%d screen", sw, sh); return 2; }
+	if (w <= 0 || h <= 0) { snprintf(why, n, "the rectangle lies outside the %dx%d screen", sw, sh); return 2; }
 	im = XGetImage(d, DefaultRootWindow(d), x, y, w, h, AllPlanes, ZPixmap);
 	vis = DefaultVisual(d, DefaultScreen(d));
-	if (!im || vis->class != TrueColor) { XCloseDisplay(d); snprintf(why, n, "no TrueColor image of the display"); return 3; }
+	if (!im || vis->class != TrueColor) { snprintf(why, n, "no TrueColor image of the display"); return 3; }
 	if (!(f = fopen(file, "wb"))) {
 		snprintf(why, n, "cannot write %s: %s", file, strerror(errno));
-		XDestroyImage(im); XCloseDisplay(d);
+		XDestroyImage(im);
 		return 4;
 	}
 	stride = (w * 3 + 3) & ~3;
@@ -74,7 +75,6 @@ static int capture(const char *file, const rect *r, char *why, size_t n)
 	free(row);
 	ok = !fclose(f);
 	XDestroyImage(im);
-	XCloseDisplay(d);
 	if (!ok) { snprintf(why, n, "cannot write %s", file); return 4; }
 	return 0;
 }
