@@ -27,13 +27,16 @@ static int comp(unsigned long px, unsigned long mask) /* a TrueColor channel sca
 
 static int capture(const char *file, const rect *r, char *why, size_t n)
 {
-	static Display *d; /* kept open: Xvfb resets when its last client leaves */
+	static Display *d; /* kept open while DISPLAY stays: Xvfb resets when its last client leaves */
 	XImage *im;
 	Visual *vis;
 	unsigned char head[54] = "BM", *row;
 	int x, y, w, h, sw, sh, stride, ok;
 	FILE *f;
-	if (!d) d = XOpenDisplay(NULL);
+	static char opened[256];
+	const char *name = setting("DISPLAY", "");
+	if (d && strcmp(opened, name)) { XCloseDisplay(d); d = NULL; }
+	if (!d && (d = XOpenDisplay(NULL))) snprintf(opened, sizeof opened, "%s", name);
 	if (!d) { snprintf(why, n, "cannot open the X display \"%s\"", setting("DISPLAY", "(DISPLAY is not set)")); return 1; }
 	sw = DisplayWidth(d, DefaultScreen(d));
 	sh = DisplayHeight(d, DefaultScreen(d));
