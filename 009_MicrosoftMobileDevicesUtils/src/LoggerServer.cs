@@ -21,14 +21,14 @@ namespace Microsoft.MobileDevices.Utils
 		private LoggerServer() { }
 
 		/// <summary>
-		/// The folder of the log file.
+		/// The folder of the log file; the next line goes to the file in the new folder.
 		/// </summary>
-		public static string Path { get { return path; } set { path = value; } }
+		public static string Path { get { return path; } set { Close(); path = value; } }
 
 		/// <summary>
 		/// The name of the log file; ".log" is added when it has no extension.
 		/// </summary>
-		public static string FileName { get { return fileName; } set { fileName = value; } }
+		public static string FileName { get { return fileName; } set { Close(); fileName = value; } }
 
 		public static bool TimeStamp { get { return timeStamp; } set { timeStamp = value; } }
 

@@ -120,6 +120,7 @@ namespace Microsoft.MobileDevices.TuxNet.Core
                         stopEvent.WaitOne(0))
                         {
                             stop = StopReason.StopEvent;
+                            abortReason = "Stop Event signalled";
                             break;
                         }
 
