@@ -27,6 +27,9 @@ namespace Microsoft.MobileDevices.Tests
 
         [TestCase("aborted", ID = 903, Type = TestType.Stress)]
         public LogResult Third() { Calls += "Third;"; return LogResult.Pass; }
+
+        [TestCase("skips", ID = 904, Type = TestType.UnitTest)]
+        public LogResult Skips() { throw new TestSkippedException("not on this device"); }
     }
 
     // TuxNet's logger, options and random generator are static: run alone
@@ -55,23 +58,36 @@ namespace Microsoft.MobileDevices.Tests
         public void HarnessRunsTheSuiteAndAbortsTheRestAfterAnAbort()
         {
             // values that start with '/' are switches to CommandLine: the assembly by a relative name, the log by LoggerServer.Path
+            string log = Run("-user", "bob");
+            Assert.Equal("Begin;Init;First p bob;Init;Second;End;", TuxTrialSuite.Calls);
+            Assert.Contains("TuxTrialSuite.First = Pass", log);
+            Assert.Contains("TuxTrialSuite.Second = Abort", log);
+            Assert.Contains("TuxTrialSuite.Third = Abort (Prior test case returned LogResult.Abort)", log);
+        }
+
+        [Fact]
+        public void TestThatThrowsTestSkippedExceptionIsSkipped()
+        {
+            Assert.Contains("TuxTrialSuite.Skips = Skip", Run("-tests", "Skips"));
+        }
+
+        // runs TuxTrialSuite through TestHarness as App.Main does, and returns the log
+        string Run(params string[] options)
+        {
             TuxTrialSuite.Calls = "";
             LoggerServer.Path = dir;
             string cwd = Environment.CurrentDirectory;
             Environment.CurrentDirectory = Path.GetDirectoryName(asm);
             try
             {
-                new TestHarness(new string[] { "-assembly", Path.GetFileName(asm), "-suites", "TuxTrialSuite", "-user", "bob", "-logfile", "run" }).Execute();
+                string[] args = { "-assembly", Path.GetFileName(asm), "-suites", "TuxTrialSuite", "-logfile", "run" };
+                new TestHarness(System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Concat(args, options))).Execute();
             }
             finally
             {
                 Environment.CurrentDirectory = cwd;
             }
-            Assert.Equal("Begin;Init;First p bob;Init;Second;End;", TuxTrialSuite.Calls);
-            string log = File.ReadAllText(Path.Combine(dir, "run.log"));
-            Assert.Contains("TuxTrialSuite.First = Pass", log);
-            Assert.Contains("TuxTrialSuite.Second = Abort", log);
-            Assert.Contains("TuxTrialSuite.Third = Abort (Prior test case returned LogResult.Abort)", log);
+            return File.ReadAllText(Path.Combine(dir, "run.log"));
         }
 
         [Fact]
@@ -129,7 +145,7 @@ namespace Microsoft.MobileDevices.Tests
         [Fact]
         public void TestListSelectsByTypeGroupIdAndName()
         {
-            Assert.Equal(new string[] { "First", "Second", "Third" }, Selected(new TestRunInfo()));
+            Assert.Equal(new string[] { "First", "Second", "Third", "Skips" }, Selected(new TestRunInfo()));
             Assert.Equal(new string[] { "Second" }, Selected(new TestRunInfo { TestTypes = new string[] { "performance" } }));
             Assert.Equal(new string[] { "First", "Second" }, Selected(new TestRunInfo { TestGroups = new string[] { "fast" } }));
             Assert.Equal(new string[] { "Third", "First" }, Selected(new TestRunInfo { TestIds = new string[] { "903", "901" } }));

@@ -355,7 +355,7 @@ namespace Microsoft.MobileDevices.TuxNet.Core
                     skipReason = "DeviceDescriptorAttribute specifies that this is not a valid device";
                 }
             }
-            catch (TestSkippedException)
+            catch (TargetInvocationException skipped) when (skipped.InnerException is TestSkippedException)
             {
                 result = GlobalLogResultManager.Results.Summary;
             }
@@ -364,7 +364,7 @@ namespace Microsoft.MobileDevices.TuxNet.Core
                 result = LogResult.Fail;
                 skipReason = string.Format("Exception in test {0}:", method.Name);
                 TestHarness.LogException(exception, skipReason);
-                testEventWatcher.SendException(method, exception);
+                testEventWatcher.SendException(method, exception is TargetInvocationException ? exception.InnerException : exception);
             }
             finally
             {
