@@ -106,6 +106,8 @@ namespace Microsoft.MobileDevices.Utils
 						strHex = (iSmallValue).ToString() + strHex;
 					}
 			}
+			if (strHex.Length == 0)
+				strHex = "0";
 			
 			return strHex;
 		}

@@ -150,7 +150,7 @@ namespace Microsoft.MobileDevices.Utils
         /// <returns>bool</returns>
         public bool AttributesMatch(XmlAttributeCollection a1, XmlAttributeCollection a2)
         {
-            bool result = true;
+            bool result = a1.Count >= a2.Count;
 
             System.Collections.IEnumerator e1 = a1.GetEnumerator();
             System.Collections.IEnumerator e2 = a2.GetEnumerator();

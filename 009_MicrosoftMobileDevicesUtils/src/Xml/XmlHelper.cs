@@ -37,7 +37,7 @@ namespace Microsoft.MobileDevices.Utils.Xml
             XmlDocument doc = new XmlDocument();
             doc.XmlResolver = null;
             doc.Load(fileName);
-            return Deserialize(type, doc.FirstChild);
+            return Deserialize(type, doc.DocumentElement);
         }
 
         public static object Deserialize(Type type, XmlNode node)
