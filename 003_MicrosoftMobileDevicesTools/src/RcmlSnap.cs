@@ -137,7 +137,7 @@ namespace Microsoft.MobileDevices.Tools
         {
             if (null != e)
             {
-                GlobalLogger.AddComment("Encountered exception:\n" + e.Message);
+                GlobalLogger.AddComment("Encountered exception:\n" + e.Message + (message.Length > 0 ? "\n" + message : ""));
             }
 
             if (!silent)

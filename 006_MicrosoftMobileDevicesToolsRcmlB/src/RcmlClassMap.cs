@@ -131,6 +131,7 @@ namespace Microsoft.MobileDevices.Tools.RcmlBuilder
 
 			rcmlToDatkMap.Add(label, "Label");
 			rcmlToDatkMap.Add(edit, "TextBox");
+			rcmlToDatkMap.Add(listBox, "ListBox");
 			rcmlToDatkMap.Add(button, "Button");
 			rcmlToDatkMap.Add(control, "TODORenameThis");
 
