@@ -1,7 +1,7 @@
 // Stand-in for the maker's DATK toolkit (Microsoft.WindowsCE.Datk, not served): WindowFinder, over the device's
 // windows. These come from the window-tree file that the environment variable DATK_WINDOWS names, read afresh at
 // each call:
-//   <windows active="0x1002">              active: hwnd of the window that has the focus (CurrentActiveControl)
+//   <windows active="0x1000">              active: hwnd of the active top-level window (CurrentActiveControl)
 //     <window hwnd="0x1000" class="Dialog" text="Owner" process="\Windows\ctlpnl.exe" width="240" height="320">
 //       <window hwnd="0x1001" class="static" text="Name:" />
 //       <window hwnd="0x1002" class="Edit" id="1001" style="0x50810080" />
