@@ -41,7 +41,7 @@ namespace Microsoft.WindowsCE.Datk
         /// <summary>What the window's parent must match.</summary>
         public WindowFinder ParentFinder { get; set; }
 
-        /// <summary>The window that has the focus, as the window-tree file's root names it.</summary>
+        /// <summary>The active top-level window, as the window-tree file's root names it.</summary>
         public static Control CurrentActiveControl
         {
             get

@@ -37,9 +37,7 @@ namespace Microsoft.WindowsCE.Win32API
 
     public enum NetResourceType : uint
     {
-        RESOURCETYPE_ANY = 0,
         RESOURCETYPE_DISK = 1,
-        RESOURCETYPE_PRINT = 2,
     }
 
     public class Win32APIException : Exception
