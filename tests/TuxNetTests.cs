@@ -124,6 +124,9 @@ namespace Microsoft.MobileDevices.Tests
             Assert.Equal("my tests.dll", o.AssemblyName);
             Assert.Equal(new string[] { "S1" }, o.SuiteList);
             Assert.True(o.Shuffle);
+            o = Options.Load(new string[] { "-@", txt, "-suites", "S2" });
+            Assert.Equal("my tests.dll", o.AssemblyName);
+            Assert.Equal(new string[] { "S2" }, o.SuiteList);
 
             string xml = Path.Combine(dir, "opts.xml");
             File.WriteAllText(xml, "<Options><AssemblyName>x.dll</AssemblyName><Repeat>4</Repeat><SuiteList><string>A</string></SuiteList></Options>");

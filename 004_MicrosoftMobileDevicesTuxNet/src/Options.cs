@@ -81,18 +81,18 @@ namespace Microsoft.MobileDevices.TuxNet
 				FileInfo info = new FileInfo(filenameArg);
 				if ( info.Extension.ToLower() == ".txt" )
                 {
-                    args = options.GetCommandLineFromFile(filenameArg);
+                    options.Parse(options.GetCommandLineFromFile(filenameArg));
                 }
 				else
 				{
 					options = LoadFromXmlFile(filenameArg); 
-                    
-                    // remove the -@ and filename from the command line parameters array
-                    string[] args2 = new string[args.Length-2];
-                    if (args.Length > 2)
-                        Array.Copy(args, 2, args2, 0, args2.Length);
-                    args = args2;
                 }
+
+                // remove the -@ and filename from the command line parameters array
+                string[] args2 = new string[args.Length-2];
+                if (args.Length > 2)
+                    Array.Copy(args, 2, args2, 0, args2.Length);
+                args = args2;
 
             }
 
