@@ -83,6 +83,12 @@ namespace Microsoft.MobileDevices.Tests
             Assert.Equal("one", Assert.Single(copy.GetElementsByAttributes(null, "item", item.Attributes)).InnerText);
             copy.DocumentElement.LastChild.InnerText = "three";
             Assert.False(doc.ContentsEquals(copy) || doc.ContentsEqualsUsingNodeComparison(copy));
+            XmlDocumentEx a = new XmlDocumentEx(), b = new XmlDocumentEx(), c = new XmlDocumentEx();
+            a.LoadXml("<?xml version=\"1.0\"?><root><item>one</item></root>");
+            b.LoadXml("<?xml version=\"1.0\"?><root><item>one</item></root>");
+            c.LoadXml("<?xml version=\"1.0\"?><root><item>two</item></root>");
+            Assert.True(a.ContentsEquals(b) && a.ContentsEqualsUsingNodeComparison(b));
+            Assert.False(a.ContentsEquals(c) || a.ContentsEqualsUsingNodeComparison(c));
         }
 
         [Fact]
@@ -93,6 +99,9 @@ namespace Microsoft.MobileDevices.Tests
             Assert.Equal(new[] { "dev=manual", "v=", "tool=Prod" }, seen.ToArray());
             Assert.False(new CommandLine().Parse((c, d) => c != null));
             Assert.Throws<ArgumentException>(() => new CommandLine(new[] { "dev" }).Parse((c, d) => true));
+            seen.Clear();
+            Assert.False(new CommandLine(new[] { "/a", "x", "/bad", "/c", "y" }).Parse((c, d) => seen.Add(c) >= 0 && c != "bad"));
+            Assert.Equal(new[] { "a", "bad" }, seen.ToArray());
         }
 
         [Fact]
@@ -124,6 +133,7 @@ namespace Microsoft.MobileDevices.Tests
                 Assert.True(Files.WriteTextFile(name, "zero\none two\nthree"));
                 Assert.Equal("zero\none two\nthree", Files.ReadTextFile(name));
                 Assert.Equal("one two three", Files.GetLineFromFile(file, 1) + " " + Files.GetLineFromFileContaining(file, "hr"));
+                Assert.Null(Files.GetLineFromFile(file, 3));
             }
             finally { File.Delete(file); }
             Assert.Null(Files.ReadTextFile(name));
@@ -264,6 +274,7 @@ namespace Microsoft.MobileDevices.Tests
             Assert.Equal(when.AddHours(1), (DateTime)(t + TimeSpan.FromHours(1)));
             Assert.Equal((ushort)DayOfWeek.Thursday, t.AddTicks(TimeSpan.TicksPerDay).wDayOfWeek);
             Assert.Throws<System.ComponentModel.Win32Exception>(() => (Misc.FILETIME)new Misc.SYSTEMTIME());
+            Assert.Equal(Misc.SYSTEMTIME.MaxValue, (Misc.SYSTEMTIME)Misc.SYSTEMTIME.MaxValue.Ticks);
             Assert.True(Math.Abs((Misc.GetLocalTime() - DateTime.Now).TotalSeconds) < 5);
             ((Misc.SYSTEMTIME)new DateTime(2030, 1, 2, 3, 4, 5)).MakeCurrentTime();
             Assert.True(Math.Abs((Misc.GetLocalTime() - new DateTime(2030, 1, 2, 3, 4, 5)).TotalSeconds) < 5);
@@ -357,13 +368,14 @@ namespace Microsoft.MobileDevices.Tests
         public void MountNetworkShareMountsUncPaths()
         {
             Directory.CreateDirectory(P("shares", "server", "share", "sub"));
+            Directory.CreateDirectory(P("shares", "build-srv", "drop"));
             File.WriteAllText(P("shares", "server", "share", "sub", "f.txt"), "on share");
             Set("CEDEVICE_SHARES", P("shares"));
             Set("CEDEVICE_NETWORK", P("Network"));
             string net = dir.TrimStart('/') + "/Network";
             Assert.Equal("\\" + net + "\\mountPoint0\\sub\\f.txt", Network.MountNetworkShare("\\\\server\\share\\sub\\f.txt", net, "d\\u", "p"));
             Assert.Equal("on share", File.ReadAllText(P("Network", "mountPoint0", "sub", "f.txt")));
-            Assert.Equal("\\" + net + "\\mountPoint1", Network.MountNetworkShare("\\\\server\\share", net, "d\\u", "p"));
+            Assert.Equal("\\" + net + "\\mountPoint1", Network.MountNetworkShare("\\\\build-srv\\drop", net, "d\\u", "p"));
             Assert.Throws<Win32APIException>(() => Network.MountNetworkShare("\\\\server\\none", net, "d\\u", "p"));
         }
 

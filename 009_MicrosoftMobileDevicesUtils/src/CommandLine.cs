@@ -99,7 +99,8 @@ namespace Microsoft.MobileDevices.Utils
 				{
 					i++;
 				}
-				parseargs.Invoke(Command, Data);			
+				if (!parseargs.Invoke(Command, Data))
+					return (false);
 			}
 			return (true);
 		}

@@ -484,13 +484,13 @@ namespace Microsoft.MobileDevices.Utils
 				{
 					return new Misc.SYSTEMTIME() {
 						wYear		=		30827,	
-						wMonth		=		11,		
-						wDayOfWeek	=		6,
+						wMonth		=		12,		
+						wDayOfWeek	=		5,
 						wDay		=		31,		
 						wHour		=		23,		
 						wMinute		=		59,		
 						wSecond		=		59,		
-						wMilliseconds =		9999	};
+						wMilliseconds =		999	};
 				}
 			}
 

@@ -36,7 +36,7 @@ namespace Microsoft.MobileDevices.Utils
         /// <param name="uncDelta">Returns the delta of the passed UNC path on the base share.</param>
         private static void  SplitStringForMounting(System.String fullUncPath, out System.String baseUncPath, out System.String uncDelta)
         {
-            if (!(new System.Text.RegularExpressions.Regex("^\\\\\\\\\\w+\\\\\\w+$")).Match(fullUncPath).Success)
+            if (!(new System.Text.RegularExpressions.Regex("^\\\\\\\\[^\\\\]+\\\\[^\\\\]+$")).Match(fullUncPath).Success)
             {
                 baseUncPath = System.Text.RegularExpressions.Regex.Replace(fullUncPath, "(\\\\\\\\.*?\\\\.*?)\\\\.*", "$1");
                 uncDelta = System.Text.RegularExpressions.Regex.Replace(fullUncPath, "\\\\\\\\.*?\\\\.*?\\\\(.*)", "$1");

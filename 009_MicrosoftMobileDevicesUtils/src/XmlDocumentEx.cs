@@ -219,8 +219,8 @@ namespace Microsoft.MobileDevices.Utils
         {
             bool iseq = false;
 
-            XmlNode root = (XmlNode)this.FirstChild;
-            XmlNode doc = (XmlNode)xmlDoc.FirstChild;
+            XmlNode root = (XmlNode)this.DocumentElement;
+            XmlNode doc = (XmlNode)xmlDoc.DocumentElement;
 
             if (root.HasChildNodes && doc.HasChildNodes)
             {
@@ -273,8 +273,8 @@ namespace Microsoft.MobileDevices.Utils
             bool iseq = true; //assuming both documents are equal
             bool end = false;
 
-            XmlNode root = (XmlNode)this.FirstChild;
-            XmlNode doc = (XmlNode)xmlDoc.FirstChild;
+            XmlNode root = (XmlNode)this.DocumentElement;
+            XmlNode doc = (XmlNode)xmlDoc.DocumentElement;
 
             System.Collections.ArrayList l1 = new System.Collections.ArrayList();
             System.Collections.ArrayList l2 = new System.Collections.ArrayList();

@@ -142,7 +142,7 @@ namespace Microsoft.MobileDevices.Utils
                 currentLine = reader.ReadLine();
             }
 
-            if ( Line > 0 )
+            if ( Line >= 0 )
             {
                 currentLine = null;
             }
