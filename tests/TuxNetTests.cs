@@ -32,6 +32,13 @@ namespace Microsoft.MobileDevices.Tests
         public LogResult Skips() { throw new TestSkippedException("not on this device"); }
     }
 
+    // a test case whose string parameter has no [Parameter]: its saved default is ""
+    public class TuxDefaultsSuite
+    {
+        [TestCase("named", ID = 905)]
+        public LogResult Named(string name) { return LogResult.Pass; }
+    }
+
     // TuxNet's logger, options and random generator are static: run alone
     [CollectionDefinition("TuxNet", DisableParallelization = true)]
     public class TuxNetCollection { }
@@ -69,6 +76,15 @@ namespace Microsoft.MobileDevices.Tests
         public void TestThatThrowsTestSkippedExceptionIsSkipped()
         {
             Assert.Contains("TuxTrialSuite.Skips = Skip", Run("-tests", "Skips"));
+        }
+
+        [Fact]
+        public void RunUntilTriesUpToItsMaximumAndAtLeastOnce()
+        {
+            Run("-tests", "First", "-rununtil", "Fail:3");
+            Assert.Equal(3, System.Text.RegularExpressions.Regex.Matches(TuxTrialSuite.Calls, "First").Count);
+            Run("-tests", "First", "-rununtil", "Fail:0");
+            Assert.Single(System.Text.RegularExpressions.Regex.Matches(TuxTrialSuite.Calls, "First"));
         }
 
         // runs TuxTrialSuite through TestHarness as App.Main does, and returns the log
@@ -165,6 +181,9 @@ namespace Microsoft.MobileDevices.Tests
             Assert.Equal(2.0, suite.GetTestCase("Second").Weight);
             Assert.Equal(new object[] { "p" }, suite.GetTestCase("First").GetParameters(typeof(TuxTrialSuite).GetMethod("First").GetParameters()));
             Assert.Empty(suite.GetTestCase("Second").GetParameters(new System.Reflection.ParameterInfo[0]));
+            System.Reflection.MethodInfo named = typeof(TuxDefaultsSuite).GetMethod("Named");
+            TestSuiteConfiguration defaults = TestListBuilder.CreateTestList(new[] { named }, asm).GetAssemblies()[0].GetSuite("TuxDefaultsSuite");
+            Assert.Equal(new object[] { "" }, defaults.GetTestCase("Named").GetParameters(named.GetParameters()));
         }
 
         [Fact]

@@ -262,7 +262,7 @@ namespace Microsoft.MobileDevices.TuxNet
             string line;
             using (StreamReader sr = new StreamReader(fileName))
             {
-                line = sr.ReadLine();
+                line = sr.ReadLine() ?? "";
             }
 
             // the params will now be in the [0] element, break them by the quotes

@@ -91,7 +91,7 @@ namespace Microsoft.MobileDevices.TuxNet
 
                     for (int i = 0; i < count; ++i)
                     {
-                        result[i] = Activator.CreateInstance(parameterList[i].ParameterType);
+                        result[i] = parameterList[i].ParameterType == typeof(string) ? "" : Activator.CreateInstance(parameterList[i].ParameterType);
                     }
                 }
                 else if (parameterAttribute.Length == 1)

@@ -84,7 +84,7 @@ namespace Microsoft.MobileDevices.TuxNet
             if (XmlHelper.DoesChildNodeExist(node, parametersTag))
             {
                 XmlNode parametersNode = GetNode(parametersTag);
-                returnParameters = new object[parametersNode.ChildNodes.Count];
+                returnParameters = new object[typeList.Length];
 
                 for (int i = 0; i < typeList.Length; i++)
                 {
@@ -239,7 +239,7 @@ namespace Microsoft.MobileDevices.TuxNet
 
             foreach (XmlNode assemblyNode in doc.FirstChild.ChildNodes)
             {
-                if (assemblyNode.Attributes.GetNamedItem(NameTag).InnerText == name)
+                if (assemblyNode.Attributes?.GetNamedItem(NameTag)?.InnerText == name)
                 {
                     result = true;
                     break;
@@ -406,7 +406,7 @@ namespace Microsoft.MobileDevices.TuxNet
 
             foreach (XmlNode child in node.ChildNodes)
             {
-                if (child.Attributes.GetNamedItem("Name").InnerText == name)
+                if (child.Attributes?.GetNamedItem("Name")?.InnerText == name)
                 {
                     result = child;
                     break;

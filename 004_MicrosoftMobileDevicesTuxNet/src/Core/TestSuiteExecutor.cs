@@ -142,7 +142,7 @@ namespace Microsoft.MobileDevices.TuxNet.Core
                             {
                                 break;
                             }
-                        } while (--executeTimes > 0 && stop == StopReason.DontStop);
+                        } while (executeTimes-- > 1 && stop == StopReason.DontStop);
 
                         ++numRan;
 
