@@ -127,7 +127,7 @@ namespace Microsoft.MobileDevices.Tools
                     {
                         MessageBox.Show(Usage);
                     }
-                    Application.Exit();
+                    Environment.Exit(1);
                     break;
             }
             return true;

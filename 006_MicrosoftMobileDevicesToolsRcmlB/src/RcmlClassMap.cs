@@ -58,7 +58,7 @@ namespace Microsoft.MobileDevices.Tools.RcmlBuilder
 		{
 			try
 			{
-				return (string)rcmlToDatkMap[rcmlName];
+				return (string)rcmlToDatkMap[rcmlName] ?? throw new System.Collections.Generic.KeyNotFoundException(rcmlName);
 			}
 			catch( Exception e)
 			{
