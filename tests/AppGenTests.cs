@@ -140,11 +140,15 @@ namespace Tests
         }
 
         [Fact]
-        public void UIALAppGenReportsTwoMainDialogs()
+        public void UIALAppGenReportsNoneOrTwoMainDialogs()
         {
+            string src = Path.Combine(dir, "src"), outFile = Path.Combine(dir, "out.cs");
+            Dialog(src, "Compose", "ComposeDialog");
+            Assert.Equal("ERROR: No class named *MainDialog found; give the main window class name.", UIALAppGen(src, outFile)[1].Trim());
+            Assert.False(File.Exists(outFile));
+
             Dialog(dir, "InboxMain", "InboxMainDialog");
             Dialog(dir, "OtherMain", "OtherMainDialog");
-            string outFile = Path.Combine(dir, "out.cs");
 
             string[] con = UIALAppGen(dir, outFile);
 

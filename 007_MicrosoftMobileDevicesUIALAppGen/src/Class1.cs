@@ -74,6 +74,7 @@ namespace Microsoft.MobileDevices.UIALAppGen
         {
             StreamReader r = new StreamReader(file);
             string rdata = r.ReadToEnd();
+            r.Close();
             string[] lines = rdata.Split('\n');
 
             foreach (string line in lines)
@@ -97,8 +98,6 @@ namespace Microsoft.MobileDevices.UIALAppGen
                 Extract(line, @"namespace Microsoft\.MobileDevices\.AbstractionLayer\.\w+\.(\w+)\s*", ref project);
                 Extract(line, @"namespace Microsoft\.MobileDevices\.AbstractionLayer\.(\w+)\.\w+\s*", ref app);
             }
-
-            r.Close();
 
             if ((project != null) && (project != "") && (app != null) && (app != "") && (friendly != null) && (friendly != ""))
             {
@@ -142,6 +141,7 @@ namespace Microsoft.MobileDevices.UIALAppGen
         static public void WriteFile( string path, string name, DialogData[] datas )
         {
             if (datas.Length == 0) { throw new UIALException("No .cs files found that were in a recognizable format.\nMake sure the identifier tags at the top of the .cs documents are correct.\n"); }
+            if (DialogData.MainWndDialogName == null) { throw new UIALException("No class named *MainDialog found; give the main window class name.\n"); }
 
             StreamWriter     w = new StreamWriter(name);
             w.WriteLine("using System;");
