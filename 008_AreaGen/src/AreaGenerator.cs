@@ -144,7 +144,7 @@ namespace AreaGen
 
 					FileStream fs = File.Create(inFile);
 
-					System.Text.ASCIIEncoding encode = new System.Text.ASCIIEncoding();
+					System.Text.Encoding encode = new System.Text.UTF8Encoding();
 
 					byte[] bytes = encode.GetBytes(outputBuffer);
 
@@ -167,6 +167,8 @@ namespace AreaGen
 				Console.WriteLine("");
 
 				Console.WriteLine(ae.StackTrace);
+
+				Environment.ExitCode = 1;
 
 			}
 
