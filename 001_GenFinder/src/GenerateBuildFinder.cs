@@ -49,8 +49,6 @@ namespace GenFinder
             {
                 fileName = "\\" + outputFile;
             }
-            StreamWriter outfile = new StreamWriter(fileName, true);
-            
             CheckArguments(args, out hwnd, ref nameString, ref optimal);
             
             // Provide debugging information on
@@ -106,6 +104,7 @@ namespace GenFinder
             TranslateClassNames(finder);
             formString += DisplayFinderRoot(finder, nameString);
             Console.WriteLine(formString);
+            StreamWriter outfile = new StreamWriter(fileName, true);
             outfile.WriteLine(formString);
             outfile.Flush();
             outfile.Close();
