@@ -54,7 +54,7 @@ namespace Microsoft.MobileDevices.Utils
             
             int x = Next(root);            
             int y = Next(root);            
-            long result = (long)x * (long)y;
+            long result = (long)x * root + y;
             TimeSpan ts = new TimeSpan(result);                                   
             rtDate = min.Add(ts);
             return rtDate;        }
@@ -130,7 +130,7 @@ namespace Microsoft.MobileDevices.Utils
             int x = list.Length;
             for (int i = 0; i < x; i++)
             {
-                int iteration = Next(x - 1);
+                int iteration = Next(i, x);
                 object tempHold = list[iteration];
                 list[iteration] = list[i];
                 list[i] = tempHold;

@@ -15,8 +15,8 @@ namespace Microsoft.MobileDevices.Utils
 
         const string c_visibleChars =  "`1234567890-=~!@#$%^&*()_+QWERTYUIOPqwerty uiop[]\\{}|asdfghjkl';:LKJHGFDSAZXCVBNMzxcvbnm,./?><\"";
         private PlatformLanguage sysLanguage;
-        static int minCodePage;
-        static int maxCodePage;       
+        int minCodePage;
+        int maxCodePage;       
         private static RandomGen rand = RandomGen.Rand;
 
 
@@ -46,9 +46,9 @@ namespace Microsoft.MobileDevices.Utils
 
                 //If we are generating All unicode chars, we need to skip
                 //over the surrogate code pages
-                if (PlatformLanguage.All == Language && (codePage > minSurrogate & codePage < maxSurrogate))
+                if (codePage > minSurrogate & codePage < maxSurrogate)
                 {
-                    codePage = rand.Next(minCodePage, minSurrogate);
+                    codePage = rand.Next(minPage, minSurrogate);
                 }
                 buffer[i] = Convert.ToChar(codePage);                              
             }
@@ -117,7 +117,7 @@ namespace Microsoft.MobileDevices.Utils
 
             //fill buffer with random chars
             for (int i = 0; i < len; i++)        
-                buf[i] = (char)rand.Next(0, ushort.MaxValue); //Morph to Int internal
+                buf[i] = NextString(minCodePage, maxCodePage, 1, 2)[0]; //a character of the language
 
             //calculate the locations for the delim chars
             int upperDelim = len / position; //Morph to Int internal
@@ -283,8 +283,8 @@ namespace Microsoft.MobileDevices.Utils
                 case 1049:
                     lang = PlatformLanguage.Russian;
                     break;
-                default:
-                    throw new ArgumentException(l + " is not a recognized PlatformLanguage");                    
+                default: //any other language: all unicode characters
+                    break;
             }
 
             return lang;
