@@ -63,6 +63,8 @@ namespace Microsoft.MobileDevices.Tests
             Assert.Equal("3 n Dark a,b 9", string.Join(" ", s.Count, s.Name, s.Shade, string.Join(",", s.Tags), s.Size));
             File.WriteAllText(P("h.xml"), "<?xml version=\"1.0\"?>\n<Sample><Count>4</Count></Sample>"); // written by hand
             Assert.Equal(4, ((Sample)XmlHelper.Deserialize(typeof(Sample), P("h.xml"))).Count);
+            XmlHelper.Serialize(P("n.xml"), new Sample { Tags = new[] { "a", null, "b" } }); // a null element is left out, as a null member is
+            Assert.Equal(new[] { "a", "b" }, ((Sample)XmlHelper.Deserialize(typeof(Sample), P("n.xml"))).Tags);
             Assert.Throws<ArgumentException>(() => XmlHelper.Serialize(new ArrayList()));
             Assert.Equal(Shade.Dark, XmlHelper.StringToEnum(typeof(Shade), "Dark"));
             Assert.Throws<ArgumentException>(() => XmlHelper.StringToEnum(typeof(Shade), "dark"));
@@ -89,6 +91,14 @@ namespace Microsoft.MobileDevices.Tests
             c.LoadXml("<?xml version=\"1.0\"?><root><item>two</item></root>");
             Assert.True(a.ContentsEquals(b) && a.ContentsEqualsUsingNodeComparison(b));
             Assert.False(a.ContentsEquals(c) || a.ContentsEqualsUsingNodeComparison(c));
+            a.AddNodeToRoot("item", "more");
+            Assert.Equal("more", a.DocumentElement.LastChild.InnerText);
+            b.LoadXml("<?xml version=\"1.0\"?><root/>");
+            c.LoadXml("<?xml version=\"1.0\"?><root/>");
+            Assert.True(b.ContentsEquals(c));
+            Assert.False(a.ContentsEquals(c));
+            b.LoadXml("<r><i a=\"1\" b=\"2\">match</i><i b=\"1\" a=\"2\"/><i x=\"2\" y=\"1\"/><i/><f b=\"2\" a=\"1\"/></r>");
+            Assert.Equal("match", Assert.Single(b.GetElementsByAttributes(null, "i", b.DocumentElement.LastChild.Attributes)).InnerText);
         }
 
         [Fact]
@@ -154,6 +164,9 @@ namespace Microsoft.MobileDevices.Tests
             log.Error("e");
             Assert.Equal("a 1\r\nWarning: w\r\nError: e\r\n", sb.ToString());
             DebugMessageBox.Show("inactive: not shown");
+            DebugHelper.WriteObject("a string has an indexer");
+            DebugHelper.Write(new object[] { 1, null });
+            Assert.Equal(0, System.Diagnostics.Debug.IndentLevel);
             Assert.True(DebugMessageBox.Verify("inactive: not asked"));
         }
 
@@ -183,6 +196,14 @@ namespace Microsoft.MobileDevices.Tests
             RandomGen.Rand.NextMeetingSlot(new DateTime(2000, 1, 1), new DateTime(2000, 2, 1), 30, out start, out end);
             Assert.True(start.Minute % 30 == 0 && start.Second == 0 && (end - start).TotalMinutes == 30);
             Assert.Throws<ArgumentException>(() => RandomGen.Rand.NextBytes(-1));
+            ArrayList orders = new ArrayList();
+            for (int i = 0; i < 20; i++)
+            {
+                object[] pair = { 1, 2 };
+                RandomGen.Rand.Shuffle(pair);
+                if (!orders.Contains(pair[0])) orders.Add(pair[0]);
+            }
+            Assert.Equal(2, orders.Count); // either order
         }
 
         [Fact]
@@ -193,8 +214,15 @@ namespace Microsoft.MobileDevices.Tests
             Assert.Equal(PlatformLanguage.Japanese, r.Language);
             foreach (char c in r.NextString(10, 20))
                 Assert.InRange(c, '\u3040', '\u30FF');
+            foreach (char c in r.NextStringDelimited(20, 21, ',', 5))
+                Assert.True(c == ',' || (c >= '\u3040' && c <= '\u30FF'));
             Set("CEDEVICE_LCID", "9999");
-            Assert.Throws<ArgumentException>(() => new RandomString());
+            RandomString all = new RandomString();
+            Assert.Equal(PlatformLanguage.All, all.Language);
+            all.Language = PlatformLanguage.Russian; // each instance keeps its own language
+            foreach (char c in r.NextString(10, 20))
+                Assert.InRange(c, '\u3040', '\u30FF');
+            Assert.DoesNotContain(r.NextString(UnicodeRange.All, 500, 501), char.IsSurrogate);
         }
 
         [Fact]
@@ -343,6 +371,9 @@ namespace Microsoft.MobileDevices.Tests
                 Assert.Equal("2 x 2", all.Count + " " + all["a"] + " " + all["b"]);
                 foreach (DictionaryEntry e in two)
                     Assert.Equal(all[e.Key], e.Value);
+                // the table's used size is an unsigned short: 6 header bytes, a and b 8 each, then 4 + 2 * 3 for "big"
+                Assert.Throws<ArgumentOutOfRangeException>(() => one["big"] = new string('v', (65536 - 6 - 8 - 8 - 4 - 6) / 2));
+                Assert.Equal("x 2", two["a"] + " " + two["b"]);
             }
         }
 

@@ -358,6 +358,10 @@ namespace Microsoft.MobileDevices.Utils
 				{
 					fileSize += (uint)(4 + name.Length * sizeof(char));
 				}
+				if (UInt16.MaxValue < fileSize)
+				{
+					throw new ArgumentOutOfRangeException();
+				}
 				IntPtr view = DataShare.SafeNativeMethods.MapViewOfFile(map, DataShare.SafeNativeMethods.FILE_MAP_WRITE, 0, 0, fileSize); 
 				if (IntPtr.Zero == view) 
 				{ 
@@ -429,7 +433,7 @@ namespace Microsoft.MobileDevices.Utils
 						break;
 					}
 
-					if (String.Compare(key, name, false, CultureInfo.InvariantCulture) == 0)
+					if (String.CompareOrdinal(key, name) == 0)
 					{
 						offset = (uint)(pEntry - (long)this.view);
 						valueLength = entryValueLength;

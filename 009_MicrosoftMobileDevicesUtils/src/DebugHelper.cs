@@ -93,7 +93,7 @@ namespace Microsoft.MobileDevices.Utils
 			int i = 0;
 			foreach (object item in array)
 			{
-				DebugHelper.WriteLine("[{0}] = {1}", i++, item.ToString());
+				DebugHelper.WriteLine("[{0}] = {1}", i++, item);
 			}
 			Debug.IndentLevel--;			
 		}
@@ -137,6 +137,10 @@ namespace Microsoft.MobileDevices.Utils
 				case MemberTypes.Property:
 				{
 					PropertyInfo pi = (PropertyInfo)member;
+					if (pi.GetIndexParameters().Length > 0)
+					{
+						return; // an indexer has no value without its index
+					}
 					o = pi.GetValue(user,null);
 					break;
 				}

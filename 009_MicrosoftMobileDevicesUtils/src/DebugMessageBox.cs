@@ -25,7 +25,7 @@ namespace Microsoft.MobileDevices.Utils
 		{			
 			if (DebugMessageBox.active == true)
 			{				
-				MessageBox.Show(s);
+				MessageBox.Show(s, DebugMessageBox.title);
 			}
 		}
 

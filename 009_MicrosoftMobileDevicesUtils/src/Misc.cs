@@ -220,7 +220,7 @@ namespace Microsoft.MobileDevices.Utils
 				{
 					convertedMessage = convertedMessage + message.Substring(begin, end - begin);
 					end++;
-					if (Char.IsDigit(message[end]))
+					if ((message.Length > end) && Char.IsDigit(message[end]))
 					{
 						convertedMessage = convertedMessage + '{';
 						string digits = String.Empty;
@@ -230,20 +230,20 @@ namespace Microsoft.MobileDevices.Utils
 						if ((message.Length > end) && ('!' == message[end]))
 						{
 							end++;
-							if (Char.IsDigit(message[end]))
+							if ((message.Length > end) && Char.IsDigit(message[end]))
 							{
 								convertedMessage = convertedMessage + ',';
-								while (Char.IsDigit(message[end]) || ('.' == message[end]))
+								while ((message.Length > end) && (Char.IsDigit(message[end]) || ('.' == message[end])))
 									convertedMessage = convertedMessage + message[end++];
 							}
 							convertedMessage = convertedMessage + ':';
-							while ('!' != message[end])
+							while ((message.Length > end) && ('!' != message[end]))
 								convertedMessage = convertedMessage + message[end++];
 							end++;
 						}
 						convertedMessage = convertedMessage + '}';
 					}
-					else
+					else if (message.Length > end)
 					{
 						if (message[end] == ' ')
 						{

@@ -67,7 +67,7 @@ namespace Microsoft.MobileDevices.Utils
         public XmlNode AddNodeToRoot(string name)
         {
             XmlNode node = CreateElement(name);
-            base.FirstChild.AppendChild(node);
+            base.DocumentElement.AppendChild(node);
             return node;
         }
 
@@ -156,10 +156,10 @@ namespace Microsoft.MobileDevices.Utils
             System.Collections.IEnumerator e2 = a2.GetEnumerator();
             while (e1.MoveNext() && e2.MoveNext())
             {
-                XmlAttribute attr1 = (XmlAttribute)e1.Current;
+                XmlAttribute attr1 = (XmlAttribute)a1.GetNamedItem(((XmlAttribute)e2.Current).Name);
                 XmlAttribute attr2 = (XmlAttribute)e2.Current;
 
-                if (attr1.Value != attr2.Value)
+                if (attr1 == null || attr1.Value != attr2.Value)
                 {
                     result = false;
                     break;
@@ -240,6 +240,10 @@ namespace Microsoft.MobileDevices.Utils
                         }
                     }
                 }
+            }
+            else
+            {
+                iseq = !root.HasChildNodes && !doc.HasChildNodes;
             }
             return iseq;
         }

@@ -37,7 +37,7 @@ namespace Microsoft.MobileDevices.Utils
                     sr = new StreamReader( logPath );
                     fileContents = sr.ReadToEnd();
                 }
-                catch ( IOException ex )
+                catch ( Exception ex ) when ( ex is IOException || ex is UnauthorizedAccessException )
                 {
                     GlobalLogger.AddComment( "Exception opening file '{0}' for reading: {1}", logPath, ex );
                     try
@@ -47,7 +47,7 @@ namespace Microsoft.MobileDevices.Utils
                         sr = new StreamReader( logPath );
                         fileContents = sr.ReadToEnd();
                     }
-                    catch ( IOException ex2 )
+                    catch ( Exception ex2 ) when ( ex2 is IOException || ex2 is UnauthorizedAccessException )
                     {
                         GlobalLogger.AddComment( "Exception opening file '{0}' for reading: {1}", logPath, ex2 );
                     }
@@ -100,7 +100,7 @@ namespace Microsoft.MobileDevices.Utils
                     sw = new StreamWriter( s, encoding );
                     sw.Write( fileContents );
                 }
-                catch ( IOException ex )
+                catch ( Exception ex ) when ( ex is IOException || ex is UnauthorizedAccessException )
                 {
                     GlobalLogger.AddComment( "Exception writing to file '{0}': {1}", logPath, ex );
 
@@ -112,7 +112,7 @@ namespace Microsoft.MobileDevices.Utils
                         sw = new StreamWriter( s, encoding );
                         sw.Write( fileContents );
                     }
-                    catch ( IOException ex2 )
+                    catch ( Exception ex2 ) when ( ex2 is IOException || ex2 is UnauthorizedAccessException )
                     {
                         GlobalLogger.AddComment( "Exception writing {0} to file '{1}': {2}", encoding.ToString(), logPath, ex2 );
                         success = false;

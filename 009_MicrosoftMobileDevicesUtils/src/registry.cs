@@ -14,7 +14,7 @@ namespace Microsoft.MobileDevices.Utils
         public static uint HKEY_LOCAL_MACHINE = 0x80000002;
         public static uint HKEY_USERS = 0x80000003;
 
-        public class RegistryKeyEnumerator
+        public class RegistryKeyEnumerator : IDisposable
         {
             private uint searchHandle;
             private StringBuilder keyName;
@@ -32,6 +32,12 @@ namespace Microsoft.MobileDevices.Utils
             ~RegistryKeyEnumerator()
             {
                 RegEnumKeyClose( searchHandle );
+            }
+
+            public void Dispose()
+            {
+                RegEnumKeyClose( searchHandle );
+                GC.SuppressFinalize( this );
             }
 
             public bool Next()

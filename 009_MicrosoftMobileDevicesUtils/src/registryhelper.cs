@@ -54,6 +54,7 @@ namespace Microsoft.MobileDevices.Utils
         public int CreateKey(uint regRoot, string strKeyName, out uint nDisposition)
         {
             uint retHK;
+            this.CloseKey();
             int err = RegCreateKeyEx(regRoot, strKeyName, 0, null, 0, 0, 0, out retHK, out nDisposition);
             if (err == ERROR_SUCCESS)
                 m_hKey = retHK;

@@ -84,8 +84,9 @@ namespace Microsoft.MobileDevices.Utils.Xml
                     // handle all sub-node members
                     foreach (XmlNode childNode in node.ChildNodes)
                     {
-                        MemberInfo mi = type.GetMember(childNode.Name)[0];
-                        MemberTypes mtype = mi.MemberType;
+                        MemberInfo[] members = type.GetMember(childNode.Name);
+                        MemberInfo mi = members.Length > 0 ? members[0] : null;
+                        MemberTypes mtype = mi != null ? mi.MemberType : MemberTypes.Custom;
                         FieldInfo fi = null;
                         PropertyInfo pi = null;
 
@@ -170,7 +171,10 @@ namespace Microsoft.MobileDevices.Utils.Xml
                                 }
 
                                 XmlNode childNode = SerializeRecursive(node.OwnerDocument, childObj, childObjName);
-                                node.AppendChild(childNode);
+                                if (childNode != null)
+                                {
+                                    node.AppendChild(childNode);
+                                }
                             }
                         }
                     }
@@ -262,6 +266,13 @@ namespace Microsoft.MobileDevices.Utils.Xml
                         return result;
                 }
 
+            try
+            {
+                return Enum.Parse(type, value); // negative, large and combined flag values, as ToString writes them
+            }
+            catch (ArgumentException)
+            {
+            }
             throw new ArgumentException("invalid enum: " + value, "value");
         }
     }
