@@ -181,6 +181,8 @@ namespace Microsoft.MobileDevices.Tests
             Assert.Equal(2.0, suite.GetTestCase("Second").Weight);
             Assert.Equal(new object[] { "p" }, suite.GetTestCase("First").GetParameters(typeof(TuxTrialSuite).GetMethod("First").GetParameters()));
             Assert.Empty(suite.GetTestCase("Second").GetParameters(new System.Reflection.ParameterInfo[0]));
+            File.WriteAllText(file, File.ReadAllText(file).Replace("<String>p</String>", ""));
+            Assert.Equal(new object[] { null }, new TestConfiguration(file).GetAssemblies()[0].GetSuite("TuxTrialSuite").GetTestCase("First").GetParameters(typeof(TuxTrialSuite).GetMethod("First").GetParameters()));
             System.Reflection.MethodInfo named = typeof(TuxDefaultsSuite).GetMethod("Named");
             TestSuiteConfiguration defaults = TestListBuilder.CreateTestList(new[] { named }, asm).GetAssemblies()[0].GetSuite("TuxDefaultsSuite");
             Assert.Equal(new object[] { "" }, defaults.GetTestCase("Named").GetParameters(named.GetParameters()));

@@ -86,7 +86,7 @@ namespace Microsoft.MobileDevices.TuxNet
                 XmlNode parametersNode = GetNode(parametersTag);
                 returnParameters = new object[typeList.Length];
 
-                for (int i = 0; i < typeList.Length; i++)
+                for (int i = 0; i < typeList.Length && i < parametersNode.ChildNodes.Count; i++)
                 {
                     returnParameters[i] = Microsoft.MobileDevices.Utils.Xml.XmlHelper.Deserialize(typeList[i], parametersNode.ChildNodes[i]);
                 }
