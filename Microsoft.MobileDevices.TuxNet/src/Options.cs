@@ -426,8 +426,7 @@ namespace Microsoft.MobileDevices.TuxNet
                 }
             }
             
-            string[] newList = (string[])arrayList.ToArray(typeof(string));
-            return newList;
+            return (string[])arrayList.ToArray(typeof(string));
         }
     }
 }

@@ -79,7 +79,7 @@ namespace Microsoft.MobileDevices.TuxNet
         {
             get
             {
-                object[] parameterAttribute = (object[])method.GetCustomAttributes(typeof(ParameterAttribute), false);
+                object[] parameterAttribute = method.GetCustomAttributes(typeof(ParameterAttribute), false);
 
                 object[] result = new object[0];
 
@@ -110,10 +110,8 @@ namespace Microsoft.MobileDevices.TuxNet
 
         public DeviceDescriptorAttribute[] GetTestCaseDeviceAttributes()
         {
-            DeviceDescriptorAttribute[] attributes =
-                        (DeviceDescriptorAttribute[])(object)method.GetCustomAttributes(
+            return (DeviceDescriptorAttribute[])method.GetCustomAttributes(
                         typeof(DeviceDescriptorAttribute), false);
-            return attributes;
         }
 
         public string[] Groups

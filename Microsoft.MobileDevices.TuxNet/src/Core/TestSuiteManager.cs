@@ -166,8 +166,7 @@ namespace Microsoft.MobileDevices.TuxNet.Core
 		
 		public DeviceDescriptorAttribute[] GetTestCaseDeviceAttributes()
 		{
-			DeviceDescriptorAttribute[] deviceAttrs = (DeviceDescriptorAttribute[])TestSuiteType.GetCustomAttributes(typeof(DeviceDescriptorAttribute), false);
- 			return deviceAttrs;
+			return (DeviceDescriptorAttribute[])TestSuiteType.GetCustomAttributes(typeof(DeviceDescriptorAttribute), false);
 		}
 		
 		private MethodInfo[] GetTestsByGroup(string testGroup, MethodInfo[] methodList)
