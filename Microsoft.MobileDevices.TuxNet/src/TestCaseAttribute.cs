@@ -48,9 +48,9 @@ namespace Microsoft.MobileDevices.TuxNet
 		
 		static public TestType StringToTestType(string type)
 		{
-			for (TestType t0 = TestType.BVT; t0 <= TestType.Performance; t0++)
-				if (type.ToLower() == t0.ToString().ToLower())
-					return t0;
+			for (TestType testType = TestType.BVT; testType <= TestType.Performance; testType++)
+				if (type.ToLower() == testType.ToString().ToLower())
+					return testType;
 				
 			throw new ArgumentException("Invalid TestType: "+type);
 		}

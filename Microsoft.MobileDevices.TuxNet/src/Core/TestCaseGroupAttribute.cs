@@ -13,9 +13,9 @@ namespace Microsoft.MobileDevices.TuxNet.Core
          private TestGroup group;
          static public TestGroup StringToTestGroup(string type)
          {
-             for (int i1 = (int)TestGroup.ExitCriteria; i1 < (int)TestGroup.LogoTestKit*2; i1*=2)
+             for (int groupValue = (int)TestGroup.ExitCriteria; groupValue < (int)TestGroup.LogoTestKit*2; groupValue*=2)
              {
-                 TestGroup g = (TestGroup)i1;
+                 TestGroup g = (TestGroup)groupValue;
                  if (type.ToLower() == g.ToString().ToLower())
                      return g;
              } 
