@@ -40,10 +40,10 @@ namespace Microsoft.MobileDevices.TuxNet
 
 		public TestSuiteConfiguration[] GetSuites()
 		{
-			int num = node.ChildNodes.Count;
-			TestSuiteConfiguration[] settings = new TestSuiteConfiguration[num];
+			int count = node.ChildNodes.Count;
+			TestSuiteConfiguration[] settings = new TestSuiteConfiguration[count];
 
-			for(int i=0;i<num;i++)
+			for(int i=0;i<count;i++)
 			{
 				settings[i] = new TestSuiteConfiguration(node.ChildNodes[i]);
 			}

@@ -211,8 +211,8 @@ namespace Microsoft.MobileDevices.TuxNet.Core
 						// abort remaining tests
 						for (int pass = suitePass; pass < maxSuitePass; pass++)
 						{
-							int test_case = pass % suiteConfigs.Length;
-							TestSuiteConfiguration suiteConfig = suiteConfigs[test_case];
+							int suiteIndex = pass % suiteConfigs.Length;
+							TestSuiteConfiguration suiteConfig = suiteConfigs[suiteIndex];
 							TestSuiteManager tsm = new TestSuiteManager(tam[suiteConfig.Name]);
 							TestSuiteExecutor tse = new TestSuiteExecutor(tsm);
 							tse.AbortTests(suiteConfig.GetTestCases(), 0, exitReason);
