@@ -103,7 +103,7 @@ namespace Microsoft.MobileDevices.Utils
                 throw new ArgumentException("Invalid Character Type {0}", type.ToString());
             }
 
-            return (Char[])table[type];
+            return table[type];
         }
 
         public virtual Char[] GetCharacterByScenario(TestScenario scenario)

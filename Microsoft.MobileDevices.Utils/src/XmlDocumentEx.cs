@@ -219,8 +219,8 @@ namespace Microsoft.MobileDevices.Utils
         {
             bool iseq = false;
 
-            XmlNode root = (XmlNode)this.DocumentElement;
-            XmlNode doc = (XmlNode)xmlDoc.DocumentElement;
+            XmlNode root = this.DocumentElement;
+            XmlNode doc = xmlDoc.DocumentElement;
 
             if (root.HasChildNodes && doc.HasChildNodes)
             {
@@ -277,8 +277,8 @@ namespace Microsoft.MobileDevices.Utils
             bool iseq = true; //assuming both documents are equal
             bool end = false;
 
-            XmlNode root = (XmlNode)this.DocumentElement;
-            XmlNode doc = (XmlNode)xmlDoc.DocumentElement;
+            XmlNode root = this.DocumentElement;
+            XmlNode doc = xmlDoc.DocumentElement;
 
             System.Collections.ArrayList l1 = new System.Collections.ArrayList();
             System.Collections.ArrayList l2 = new System.Collections.ArrayList();
