@@ -185,8 +185,7 @@ namespace Microsoft.MobileDevices.Utils
         /// position
         public string NextVisibleStringDelimited(int min, int max, char delimiter, int position)
         {
-            const string delimChar = c_visibleChars;            
-            int len = delimChar.Length;      
+            int len = c_visibleChars.Length;      
       
             int iterations = rand.Next(min, max);
             char[] buffer = new char[iterations];
@@ -195,7 +194,7 @@ namespace Microsoft.MobileDevices.Utils
             for (int x = 0; x < iterations; x++)
             {
                 //Insert a number into the buffer               
-                buffer[x] = delimChar[rand.Next(len)];
+                buffer[x] = c_visibleChars[rand.Next(len)];
             }
 
             //calculate the positions of the delimiters
