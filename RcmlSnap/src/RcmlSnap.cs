@@ -116,7 +116,7 @@ namespace Microsoft.MobileDevices.Tools
                             }
                             catch (FormatException e)
                             {
-                                LogException(string.Format("Invalid argument \"-{0} {1}\"\n{2}", (object)command, (object)data, (object)Usage), e);
+                                LogException(string.Format("Invalid argument \"-{0} {1}\"\n{2}", command, data, Usage), e);
                             }
                             break;
                     }
