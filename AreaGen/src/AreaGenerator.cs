@@ -268,11 +268,7 @@ namespace AreaGen
 
 			}
 
-			XmlNode n =lst[0];
-
-
-
-			return n;
+			return lst[0];
 
 		}
 
