@@ -101,13 +101,13 @@ namespace Microsoft.MobileDevices.Tools
                     switch (data.ToLower())
                     {
                         case "innermostancestry":
-                            ancestry = 0;
+                            ancestry = WindowWalker.InnermostAncestry;
                             break;
                         case "outermostancestry":
-                            ancestry = -1;
+                            ancestry = WindowWalker.OutermostAncestry;
                             break;
                         case "entiretree":
-                            ancestry = -2;
+                            ancestry = WindowWalker.EntireTree;
                             break;
                         default:
                             try
