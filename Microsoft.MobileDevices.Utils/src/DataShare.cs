@@ -77,7 +77,7 @@ namespace Microsoft.MobileDevices.Utils
 			get
 			{
 				uint status = DataShare.SafeNativeMethods.WaitForSingleObject(mutex, maximumWait);
-				if ( 0 != status ) // WAIT_OBJECT_0 = 0
+				if ( DataShare.SafeNativeMethods.WAIT_OBJECT_0 != status )
 				{
 					throw new TimeoutException();
 				}
@@ -95,7 +95,7 @@ namespace Microsoft.MobileDevices.Utils
 			set
 			{
 				uint status = DataShare.SafeNativeMethods.WaitForSingleObject(mutex, maximumWait);
-				if ( 0 != status ) // WAIT_OBJECT_0 = 0
+				if ( DataShare.SafeNativeMethods.WAIT_OBJECT_0 != status )
 				{
 					throw new TimeoutException();
 				}
@@ -123,7 +123,7 @@ namespace Microsoft.MobileDevices.Utils
 		public IDictionary GetSnapshot()
 		{
 			uint status = DataShare.SafeNativeMethods.WaitForSingleObject(mutex, maximumWait);
-			if ( 0 != status ) // WAIT_OBJECT_0 = 0
+			if ( DataShare.SafeNativeMethods.WAIT_OBJECT_0 != status )
 			{
 				throw new TimeoutException();
 			}
@@ -171,7 +171,7 @@ namespace Microsoft.MobileDevices.Utils
 				throw new Win32Exception();
 			}
 			uint status = DataShare.SafeNativeMethods.WaitForSingleObject(mutex, maximumWait);
-			if ( 0 != status ) // WAIT_OBJECT_0 = 0
+			if ( DataShare.SafeNativeMethods.WAIT_OBJECT_0 != status )
 			{
 				throw new TimeoutException();
 			}
