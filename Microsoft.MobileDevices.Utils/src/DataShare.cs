@@ -384,7 +384,7 @@ namespace Microsoft.MobileDevices.Utils
 					{
 						pTable += 4 + name.Length * sizeof(char);
 
-						long pNext = (long)pTable + length * sizeof(char);
+						long pNext = pTable + length * sizeof(char);
 						DataShare.SafeNativeMethods.memmove((IntPtr)(pTable + value.Length * sizeof(char)), (IntPtr)(pNext), (UIntPtr)(ulong)((ushort)Marshal.ReadInt16(view, 4) - (ushort)(pNext - (long)view)));
 						Marshal.WriteInt16((IntPtr)(pTable - 2), (short)value.Length);
 						Marshal.Copy(value.ToCharArray(), 0, (IntPtr)pTable, value.Length);
