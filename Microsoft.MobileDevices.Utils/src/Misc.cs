@@ -655,15 +655,15 @@ namespace Microsoft.MobileDevices.Utils
 				{
 					// There are no 4 year periods.
 					IsLeapYear = false;
-					l4Years = (long)(lNumberOfDays / 1461L);
+					l4Years = lNumberOfDays / 1461L;
 					lNumberOfDays = lNumberOfDays % 1461L;
 				}
 			}
 			else
 			{
 				// There are no 100 year periods
-				l4Years = (long)(lNumberOfDays / 1461L);
-				lNumberOfDays = (long)(lNumberOfDays % 1461L);
+				l4Years = lNumberOfDays / 1461L;
+				lNumberOfDays = lNumberOfDays % 1461L;
 			}
 
 			// If this is a leap year, check for years
@@ -679,7 +679,7 @@ namespace Microsoft.MobileDevices.Utils
 			}
 			else
 			{
-				lYears = (long)(lNumberOfDays / 365L);
+				lYears = lNumberOfDays / 365L;
 				lNumberOfDays = lNumberOfDays % 365L;
 			}
 
