@@ -32,9 +32,8 @@ namespace Microsoft.MobileDevices.Utils
 		{
 			string			exeFullPath = Assembly.GetExecutingAssembly().GetModules()[0].FullyQualifiedName;
 			FileInfo		fi			= new FileInfo(exeFullPath);
-			string			exeFolder   = fi.DirectoryName;
 
-			return exeFolder;
+			return fi.DirectoryName;
 		}
 		
 		/// <summary>
@@ -381,13 +380,12 @@ namespace Microsoft.MobileDevices.Utils
         
 			public static implicit operator System.DateTime( SYSTEMTIME val )
 			{
-				DateTime	time = new DateTime( val.wYear, val.wMonth, val.wDay, val.wHour, val.wMinute, val.wSecond, val.wMilliseconds );
-				return time;
+				return new DateTime( val.wYear, val.wMonth, val.wDay, val.wHour, val.wMinute, val.wSecond, val.wMilliseconds );
 			}
 
 			public static implicit operator SYSTEMTIME( DateTime val )
 			{
-				SYSTEMTIME	time	= new SYSTEMTIME() {
+				return new SYSTEMTIME() {
 					wYear			= (ushort)val.Year,
 					wMonth			= (ushort)val.Month,
 					wDay			= (ushort)val.Day,
@@ -396,7 +394,6 @@ namespace Microsoft.MobileDevices.Utils
 					wMinute			= (ushort)val.Minute,
 					wSecond			= (ushort)val.Second,
 					wMilliseconds	= (ushort)val.Millisecond		};
-				return time;
 			}
 
 			public static SYSTEMTIME operator+( SYSTEMTIME rhs, SYSTEMTIME lhs )
@@ -458,8 +455,7 @@ namespace Microsoft.MobileDevices.Utils
 			{
 				ulong		ticks 	= (ulong)this;
 				ticks				+= span;
-				SYSTEMTIME  result 	= (SYSTEMTIME)ticks;
-				return result;
+				return (SYSTEMTIME)ticks;
 			}
 
 			public static SYSTEMTIME MinValue
