@@ -35,7 +35,7 @@ namespace Microsoft.MobileDevices.Utils {
 
         // Describes that there is no support for this multiple service
         // line feature.
-        private const uint SHDFL_NOML_EX = (uint)0;
+        private const uint SHDFL_NOML_EX = 0;
 
         // Describes that there is support for Multiple Outgoing Lines.
         private const uint SHDFL_ML_OUTGOING = (1 << 0);
