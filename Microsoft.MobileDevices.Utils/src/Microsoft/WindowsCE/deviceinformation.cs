@@ -16,7 +16,7 @@ namespace Microsoft.WindowsCE
         private string language = null;
         private string languageHex = null;
         private string platform = null;
-        private CpuType cpu = 0;
+        private CpuType cpu = CpuType.Unknown;
         private string name = null;
         private string osBuild = null;
 
@@ -99,7 +99,7 @@ namespace Microsoft.WindowsCE
         {
             get
             {
-                if ( cpu == 0 )
+                if ( cpu == CpuType.Unknown )
                 {
                     cpu = ( CpuType )Enum.ToObject( typeof( CpuType ), GetCPU() );
                 }
