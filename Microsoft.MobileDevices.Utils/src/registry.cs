@@ -66,16 +66,16 @@ namespace Microsoft.MobileDevices.Utils
     #region Internal interop definitions for registry helper functions in "qa.dll"
         
         [DllImport( ".\\qa.dll" )]
-        public static extern bool ReadRegString( uint hkey, string subKey, string valueNameName, StringBuilder buffer, int size );
+        public static extern bool ReadRegString( uint hkey, string subKey, string valueName, StringBuilder buffer, int size );
 
         [DllImport( ".\\qa.dll" )]
-        public static extern bool WriteRegString( uint hkey, string subKey, string valueNameName, string data, int size );
+        public static extern bool WriteRegString( uint hkey, string subKey, string valueName, string data, int size );
 
         [DllImport( ".\\qa.dll" )]
-        public static extern bool ReadRegDword( uint hkey, string subKey, string valueNameName, ref uint dwordvalue );
+        public static extern bool ReadRegDword( uint hkey, string subKey, string valueName, ref uint dwordvalue );
 
         [DllImport( ".\\qa.dll" )]
-        public static extern bool WriteRegDword( uint hkey, string subKey, string valueNameName, ref uint dwordvalue );
+        public static extern bool WriteRegDword( uint hkey, string subKey, string valueName, ref uint dwordvalue );
 
         [DllImport( ".\\qa.dll" )]
         public static extern bool CreateRegKey( uint hKeyRoot, string subKey );
