@@ -4,7 +4,7 @@ using System.Reflection;
 using Microsoft.MobileDevices.UIALAppGen;
 using Xunit;
 
-namespace Tests
+namespace Microsoft.MobileDevices.Tests
 {
     // Main of both programs changes the console, the current folder or static state: run alone
     [CollectionDefinition("AppGen", DisableParallelization = true)]
